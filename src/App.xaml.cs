@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SmartCodeDesigner
+{
+    public partial class App : Application
+    {
+    }
+}
