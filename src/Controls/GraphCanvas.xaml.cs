@@ -257,7 +257,7 @@ public partial class GraphCanvas : UserControl
             // later ones.
             if(earlier.Id==currentEdge.Id)break;
             if(earlier.Kind is not EdgeKind.Jump and not EdgeKind.Return)continue;
-            var a=ViewModel.Find(earlier.FromId), b=ViewModel.Find(earlier.ToId);
+            var a=ViewModel.Find(earlier.FromId); var b=ViewModel.Find(earlier.ToId);
             if(a==null||b==null)continue;
             var (autoFrom,autoTo)=AutoSides(a,b);
             var earlierFrom=earlier.FromSide==ConnectorSide.Auto?autoFrom:earlier.FromSide;

@@ -121,6 +121,15 @@ public sealed class ProgramNode : ObservableObject
     }
 
     /// <summary>
+    /// Lets the view show what the block dialog changed after it closes.
+    /// </summary>
+    public void RaiseSummary()
+    {
+        Raise(nameof(Summary));
+        Raise(nameof(VisualDetail));
+    }
+
+    /// <summary>
     /// No suffix is added when T is blank or exactly "0". For example, T = "2.5" gives " · wait 2.5
     /// s", while T = "0.0" still shows a wait.
     /// </summary>

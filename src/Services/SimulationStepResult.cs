@@ -3,7 +3,7 @@ using SmartCodeDesigner.Models;
 namespace SmartCodeDesigner.Services;
 
 public sealed record SimulationStepResult(
-    ProgramNode ActiveNode,
+    ProgramNode? ActiveNode,
     string Message,
     bool Finished);
 
