@@ -375,9 +375,10 @@ public partial class GraphCanvas : UserControl
         {
             // Insert a new point where the user grabbed the line, keeping edge.Waypoints in order.
             var nearest=FindNearestSegment(displayedPoints,mouse);
-            // The clamp keeps the index inside 0..Waypoints.Count so Insert cannot throw. With no
-            // manual points the index is always 0, whatever segment was grabbed.
-            int insertAt=Math.Clamp(nearest.SegmentIndex,0,edge.Waypoints.Count);
+            // Displayed points start with the port and its lead, so segment i ends at waypoint
+            // i-1. The clamp keeps the index inside 0..Waypoints.Count so Insert cannot throw.
+            // With no manual points the index is always 0, whatever segment was grabbed.
+            int insertAt=Math.Clamp(nearest.SegmentIndex-1,0,edge.Waypoints.Count);
             _dragWaypoint=new EdgeWaypoint(nearest.Point.X,nearest.Point.Y);
             edge.Waypoints.Insert(insertAt,_dragWaypoint);
         }
@@ -401,8 +402,8 @@ public partial class GraphCanvas : UserControl
         {
             var handle=new Ellipse{Width=10,Height=10,Fill=Brushes.White,Stroke=BrushFor(edge.Kind),StrokeThickness=2,Cursor=Cursors.SizeAll,ToolTip="Drag to move. Right-click to remove."};
             handle.MouseLeftButtonDown+=(_,e)=>{_dragEdge=edge;_dragWaypoint=waypoint;Surface!.CaptureMouse();e.Handled=true;};
-            // Right-click on a handle clears every bend point of the edge.
-            handle.MouseRightButtonDown+=(_,e)=>{edge.Waypoints.Clear();e.Handled=true;Redraw();};
+            // Right-click on a handle removes that bend point.
+            handle.MouseRightButtonDown+=(_,e)=>RemoveNearestWaypoint(edge,e);
             Canvas.SetLeft(handle,waypoint.X-5);Canvas.SetTop(handle,waypoint.Y-5);Surface!.Children.Add(handle);
         }
     }
