@@ -116,8 +116,7 @@ public sealed class ProgramNode : ObservableObject
         // Changing Value.Text does not notify this node, so Summary and VisualDetail are raised by
         // hand.
         parameter.Value.Text = value;
-        Raise(nameof(Summary));
-        Raise(nameof(VisualDetail));
+        RaiseSummary();
     }
 
     /// <summary>
