@@ -30,12 +30,13 @@ public partial class GraphCanvas : UserControl
     /// </summary>
     private void Hook(MainViewModel? oldVm,MainViewModel? newVm){ if(oldVm!=null){oldVm.Nodes.CollectionChanged-=Changed;oldVm.Edges.CollectionChanged-=Changed;oldVm.PropertyChanged-=VmPropertyChanged;foreach(var n in oldVm.Nodes)n.PropertyChanged-=NodeChanged;} if(newVm!=null){newVm.Nodes.CollectionChanged+=Changed;newVm.Edges.CollectionChanged+=Changed;newVm.PropertyChanged+=VmPropertyChanged;foreach(var n in newVm.Nodes)n.PropertyChanged+=NodeChanged;} _selectedNodeIds.Clear();Redraw();}
     /// <summary>
-    /// Removed nodes lose the handler and leave the selection. A Reset also queues a fit so a newly
-    /// loaded graph comes into view.
+    /// Removed nodes lose the handler and leave the selection. A Reset carries no OldItems, so it
+    /// empties the selection, and a cleared node drops the handler when it next changes. A Reset
+    /// also queues a fit so a newly loaded graph comes into view.
     /// </summary>
-    private void Changed(object? s,System.Collections.Specialized.NotifyCollectionChangedEventArgs e){if(s==ViewModel?.Nodes){if(e.OldItems!=null)foreach(ProgramNode n in e.OldItems){n.PropertyChanged-=NodeChanged;_selectedNodeIds.Remove(n.Id);} if(e.NewItems!=null)foreach(ProgramNode n in e.NewItems)n.PropertyChanged+=NodeChanged;} if(e.Action==System.Collections.Specialized.NotifyCollectionChangedAction.Reset)QueueFitGraph();Redraw();}
+    private void Changed(object? s,System.Collections.Specialized.NotifyCollectionChangedEventArgs e){if(s==ViewModel?.Nodes){if(e.OldItems!=null)foreach(ProgramNode n in e.OldItems){n.PropertyChanged-=NodeChanged;_selectedNodeIds.Remove(n.Id);} if(e.NewItems!=null)foreach(ProgramNode n in e.NewItems)n.PropertyChanged+=NodeChanged;} if(e.Action==System.Collections.Specialized.NotifyCollectionChangedAction.Reset){if(s==ViewModel?.Nodes)_selectedNodeIds.Clear();QueueFitGraph();}Redraw();}
     private void VmPropertyChanged(object? s,System.ComponentModel.PropertyChangedEventArgs e){if(e.PropertyName is nameof(MainViewModel.SelectedNode) or nameof(MainViewModel.SelectedEdge) or nameof(MainViewModel.FlowDirection) or nameof(MainViewModel.ActiveSimulationNode)) Redraw();}
-    private void NodeChanged(object? s,System.ComponentModel.PropertyChangedEventArgs e)=>Redraw();
+    private void NodeChanged(object? s,System.ComponentModel.PropertyChangedEventArgs e){if(s is ProgramNode n&&ViewModel?.Nodes.Contains(n)!=true){n.PropertyChanged-=NodeChanged;return;}Redraw();}
     private static bool IsDecision(ProgramNode node)=>node.Function is 16 or 18; private static double NodeWidth(ProgramNode node)=>NormalWidth; private static double NodeHeight(ProgramNode node)=>NormalHeight;
     /// <summary>
     /// Everything is rebuilt on each call. Edges are added first so blocks paint over them, blocks
@@ -907,6 +908,7 @@ public partial class GraphCanvas : UserControl
         // At a limit the event is left unhandled, so the ScrollViewer scrolls instead.
         if(Math.Abs(old-_zoom)<.001)return;
         ZoomTransform.ScaleX=_zoom;ZoomTransform.ScaleY=_zoom;ZoomLabel.Text=$"{_zoom:P0}";
+        UpdateSurfaceExtent();
         e.Handled=true;
     }
     private void FitGraphClick(object sender,RoutedEventArgs e)=>FitGraphToView();

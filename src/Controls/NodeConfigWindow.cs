@@ -447,6 +447,11 @@ public sealed class NodeConfigWindow : Window
         op.SelectionChanged += (_, _) => Refresh();
         right.SelectionChanged += (_, _) => Refresh();
         right.LostKeyboardFocus += (_, _) => Refresh();
+        // The I editor is built after this preview, so the preview also follows the node's own
+        // change notice while the dialog is open.
+        System.ComponentModel.PropertyChangedEventHandler nodeChanged = (_, _) => Refresh();
+        _node.PropertyChanged += nodeChanged;
+        Closed += (_, _) => _node.PropertyChanged -= nodeChanged;
         Refresh();
         _form.Children.Add(preview);
     }

@@ -39,7 +39,7 @@ public sealed class MainViewModel:ObservableObject
     public string CodeText
     {
         get=>_codeText;
-        set { if(Set(ref _codeText,value,nameof(CodeText))) { Raise(nameof(CodeLineNumbers)); Raise(nameof(CodeLineInfo)); } }
+        set { if(Set(ref _codeText,value,nameof(CodeText))) { Raise(nameof(CodeLineNumbers)); UpdateCodeLineInfo(SelectedNode?.LineNumber ?? 1); } }
     }
     string _programComment="";
     public string Status { get=>_status; set=>Set(ref _status,value,nameof(Status)); }
@@ -143,9 +143,9 @@ public sealed class MainViewModel:ObservableObject
             Owner=owner
         };
         dialog.ShowDialog();
-        // Runs after the modal dialog closes, so the summary and labels show whatever the dialog
-        // changed, even if it was cancelled.
-        NotifyNodeChanged();
+        // Runs after the modal dialog closes, so the summary and labels of the configured block
+        // show whatever the dialog changed, even if it was cancelled.
+        node.RaiseSummary();
         BuildSemanticEdges();
         Status="Configured "+node.Title;
     }
