@@ -16,7 +16,7 @@ public sealed class MainViewModel:ObservableObject
     public ObservableCollection<ProgramEdge> Edges { get; } = [];
     public ObservableCollection<FunctionDefinition> Functions { get; } = new(
         FunctionCatalog.All.Where(f => f.Code != 0));
-    public ObservableCollection<SmartCodeDesigner.Services.ValidationIssue> ValidationIssues { get; } = [];
+    public ObservableCollection<ValidationIssue> ValidationIssues { get; } = [];
     public ObservableCollection<string> SimulationLog { get; } = [];
     public IReadOnlyList<DiagramFlowDirection> FlowDirections { get; } =
         new[]{DiagramFlowDirection.TopToBottom};
@@ -170,15 +170,15 @@ public sealed class MainViewModel:ObservableObject
         var line=Math.Max(1,Nodes.Count(n=>n.Function != 0)+1);
         foreach(var node in Nodes.Where(n=>n.LineNumber>=line))
             node.LineNumber++;
-        var node2=new ProgramNode
+        var added=new ProgramNode
         {
             Function=definition.Code,
             LineNumber=line,
             X=Math.Max(20,position.X),
             Y=Math.Max(20,position.Y)
         };
-        Nodes.Add(node2);
-        SelectedNode=node2;
+        Nodes.Add(added);
+        SelectedNode=added;
         Renumber();
         Status=$"Added F{definition.Code} {definition.Name}";
     }
@@ -285,8 +285,7 @@ public sealed class MainViewModel:ObservableObject
             Connect(start,ordered[0],EdgeKind.Next,ConnectorSide.Bottom,ConnectorSide.Top);
         for(int i=0;i<ordered.Count-1;i++)
         {
-            var from=ordered[i];
-            Connect(from,ordered[i+1],EdgeKind.Next);
+            Connect(ordered[i],ordered[i+1],EdgeKind.Next);
         }
         foreach(var node in ordered)
         {
@@ -364,8 +363,8 @@ public sealed class MainViewModel:ObservableObject
         foreach(var n in Nodes.Where(n=>n.Function!=0 && !visited.Contains(n.Id)).OrderBy(n=>n.LineNumber).ThenBy(n=>n.Y).ThenBy(n=>n.X).ToList()) Walk(n);
         // Numbering starts after the comment lines; a 2-line comment puts the first instruction on
         // line 3.
-        int first1=ProgramStartLine;
-        for(int i=0;i<ordered.Count;i++) ordered[i].LineNumber=first1+i;
+        int firstLine=ProgramStartLine;
+        for(int i=0;i<ordered.Count;i++) ordered[i].LineNumber=firstLine+i;
     }
     void NormalizeParameterOrder()
     {
