@@ -3,7 +3,7 @@ namespace SmartCodeDesigner.Controls;
 public partial class GraphCanvas : UserControl
 {
     private const double NormalWidth = 180, NormalHeight = 70, DecisionWidth = 180, DecisionHeight = 70, PortSize = 14, EdgeHitWidth = 16, GridSize = 20;
-    public static readonly DependencyProperty ViewModelProperty = DependencyProperty.Register(nameof(ViewModel), typeof(MainViewModel), typeof(GraphCanvas), new PropertyMetadata(null, VmChanged));
+    public static readonly DependencyProperty ViewModelProperty = DependencyProperty.Register(nameof(ViewModel), typeof(MainViewModel), typeof(GraphCanvas), new PropertyMetadata(null, ViewModelChanged));
     public MainViewModel ViewModel { get => (MainViewModel)GetValue(ViewModelProperty); set => SetValue(ViewModelProperty, value); }
     private ProgramNode? _dragNode; private Point _mouseStart; private ProgramNode? _connectFrom; private ConnectorSide _connectFromSide;
     private Path? _preview; private bool _marqueeActive; private Point _marqueeStart; private Rectangle? _marquee; private bool _snapToGrid = true;
@@ -23,7 +23,7 @@ public partial class GraphCanvas : UserControl
     private void OnPreviewPanMove(object sender,MouseEventArgs e){ if(!_isPanning||e.MiddleButton!=MouseButtonState.Pressed) return; var pos=e.GetPosition(this); var delta=pos-_panStart; PanTransform.X=_panStartX+delta.X; PanTransform.Y=_panStartY+delta.Y; e.Handled=true; }
     private void OnPreviewMouseUp(object sender,MouseButtonEventArgs e){ if(!_isPanning||e.ChangedButton!=MouseButton.Middle) return; StopPanning(); e.Handled=true; }
     private void StopPanning(){ if(!_isPanning) return; _isPanning=false; Cursor=Cursors.Arrow; if(IsMouseCaptured) ReleaseMouseCapture(); }
-    private static void VmChanged(DependencyObject d,DependencyPropertyChangedEventArgs e)=>((GraphCanvas)d).Hook(e.OldValue as MainViewModel,e.NewValue as MainViewModel);
+    private static void ViewModelChanged(DependencyObject d,DependencyPropertyChangedEventArgs e)=>((GraphCanvas)d).Hook(e.OldValue as MainViewModel,e.NewValue as MainViewModel);
     /// <summary>
     /// The old model is unhooked before the new one is hooked. The selection is cleared because its
     /// ids belong to the old model.
@@ -106,9 +106,9 @@ public partial class GraphCanvas : UserControl
         // For example, a 1000-pixel viewport at 100% gives (1000-180)/2 = 410, which snaps to 400.
         // The result is never less than one grid step from the left.
         double x=Math.Max(GridSize,SnapValue((zoomedWidth-NodeWidth(ViewModel.Nodes.First(n=>n.Function==0)))/2));
-        var loopStart=ViewModel.Nodes.First(n=>n.Function==0);
+        var start=ViewModel.Nodes.First(n=>n.Function==0);
         var end=ViewModel.Nodes.First(n=>n.Function==1);
-        loopStart.X=x; loopStart.Y=80; end.X=x; end.Y=260;
+        start.X=x; start.Y=80; end.X=x; end.Y=260;
         UpdateSurfaceExtent();
     }
     private void QueueFitGraph()
@@ -572,7 +572,7 @@ public partial class GraphCanvas : UserControl
             Foreground=new SolidColorBrush(Color.FromRgb(29,39,52)),VerticalAlignment=VerticalAlignment.Center,
             HorizontalAlignment=HorizontalAlignment.Center,TextAlignment=TextAlignment.Center,
             MaxWidth=IsDecision(node)?NormalWidth-36:NormalWidth-16};
-        var parameter=new TextBlock{Text=node.VisualDetail,Foreground=Brushes.SlateGray,FontSize=PortSize,
+        var parameter=new TextBlock{Text=node.VisualDetail,Foreground=Brushes.SlateGray,FontSize=14,
             HorizontalAlignment=HorizontalAlignment.Center,TextAlignment=TextAlignment.Center,
             TextTrimming=TextTrimming.CharacterEllipsis,MaxWidth=IsDecision(node)?NormalWidth-44:NormalWidth-16,
             Margin=new Thickness(0,1,0,0)};
@@ -610,8 +610,8 @@ public partial class GraphCanvas : UserControl
     private void DrawPort(ProgramNode node,ConnectorSide side)
     {
         var point=PortPoint(node,side);
-        bool decisionPort=node.Function is 2 or 13;
-        var brush=decisionPort?Brushes.MediumPurple:new SolidColorBrush(Color.FromRgb(0,120,212));
+        bool jumpPort=node.Function is 2 or 13;
+        var brush=jumpPort?Brushes.MediumPurple:new SolidColorBrush(Color.FromRgb(0,120,212));
         var port=new Ellipse
         {
             Width=PortSize,
@@ -644,8 +644,8 @@ public partial class GraphCanvas : UserControl
             _connectFrom=node; _connectFromSide=side;_preview=CreatePreview(point,point);Surface!.CaptureMouse();e.Handled=true;Redraw();
         };
         port.MouseRightButtonDown+=(_,e)=>{ShowConnectionTypeMenu(node,side,port);e.Handled=true;};
-        // The offset of 7 is half of PortSize, so the circle centres on the port point.
-        Canvas.SetLeft(port,point.X-7);Canvas.SetTop(port,point.Y-7);Surface!.Children.Add(port);
+        // Half of PortSize, so the circle centres on the port point.
+        Canvas.SetLeft(port,point.X-PortSize/2);Canvas.SetTop(port,point.Y-PortSize/2);Surface!.Children.Add(port);
     }
     private void ShowConnectionTypeMenu(ProgramNode node,ConnectorSide side,FrameworkElement placementTarget)
     {
@@ -893,8 +893,8 @@ public partial class GraphCanvas : UserControl
             // The position the view model chose is snapped again and kept at least 10 from the
             // top-left corner before the configuration dialog opens.
             var snapped=SnapPoint(new Point(ViewModel.SelectedNode.X,ViewModel.SelectedNode.Y));
-            ViewModel!.SelectedNode.X=Math.Max(10,snapped.X);
-            ViewModel!.SelectedNode.Y=Math.Max(10,snapped.Y);
+            ViewModel.SelectedNode.X=Math.Max(10,snapped.X);
+            ViewModel.SelectedNode.Y=Math.Max(10,snapped.Y);
             ViewModel.ConfigureNode(ViewModel.SelectedNode,Window.GetWindow(this));
         }
     }
