@@ -14,7 +14,7 @@ namespace SmartCodeDesigner
         private Point _dragStart;
 
         /// <summary>
-        /// Subscribing here keeps caret and tree selection in sync; the handler only reacts to
+        /// Subscribing here keeps caret and block selection in sync; the handler only reacts to
         /// SelectedNode changes from this control's own view model.
         /// </summary>
         public EditorControl() { InitializeComponent(); var vm = new MainViewModel(); DataContext = vm; vm.PropertyChanged += ViewModelPropertyChanged; }
@@ -23,7 +23,7 @@ namespace SmartCodeDesigner
         {
             if (DataContext is not MainViewModel vm) return;
             vm.CodeText = code ?? string.Empty;
-            // Importing rebuilds the tree from the new text; a null input loads as empty text.
+            // Importing rebuilds the diagram from the new text; a null input loads as empty text.
             if (vm.ImportCodeCommand.CanExecute(null)) vm.ImportCodeCommand.Execute(null);
         }
         public string GenerateCode()
@@ -51,7 +51,7 @@ namespace SmartCodeDesigner
             var node = vm.SelectedNode;
             // Skipped while the editor has keyboard focus, so a selection caused by the user's
             // caret move does not move the caret back and loop.
-            if (node == null || node.Function == default || node.LineNumber <= 0 || CodeEditor.IsKeyboardFocusWithin) return;
+            if (node == null || node.Function == 0 || node.LineNumber <= 0 || CodeEditor.IsKeyboardFocusWithin) return;
             var requestedLineIndex = node.LineNumber - 1;
             // Deferred so the TextBox has laid out the current text; focus and line count are
             // checked again because either may change before it runs.

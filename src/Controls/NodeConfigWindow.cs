@@ -314,15 +314,15 @@ public sealed class NodeConfigWindow : Window
         var result = TinyExprService.Test(_node.Formula, dataString, positions, variables);
         // Values of a to d read from the data string are shown on both success and failure so
         // positions can be checked even when the formula fails.
-        var variableText2 = $"a: {result.A:0.######}, b: {result.B:0.######}, c: {result.C:0.######}, d: {result.D:0.######}";
+        var positionValues = $"a: {result.A:0.######}, b: {result.B:0.######}, c: {result.C:0.######}, d: {result.D:0.######}";
         if (!result.Success)
         {
             // The bar is padded by the "Formula: " prefix plus the 1-based error position less one,
             // so it sits under the faulty character of the formula; negative padding is clamped to zero.
             var marker = new string(' ', Math.Max(0, "Formula: ".Length + result.ErrorPosition - 1)) + "|";
-            return $"Formula: {_node.Formula}{Environment.NewLine}{marker}{Environment.NewLine}{result.ErrorMessage}{Environment.NewLine}{Environment.NewLine}{variableText2}";
+            return $"Formula: {_node.Formula}{Environment.NewLine}{marker}{Environment.NewLine}{result.ErrorMessage}{Environment.NewLine}{Environment.NewLine}{positionValues}";
         }
-        return $"Formula: {_node.Formula}{Environment.NewLine}Data: {dataString}{Environment.NewLine}{Environment.NewLine}Result: {result.Result:0.######}{Environment.NewLine}{variableText2}";
+        return $"Formula: {_node.Formula}{Environment.NewLine}Data: {dataString}{Environment.NewLine}{Environment.NewLine}Result: {result.Result:0.######}{Environment.NewLine}{positionValues}";
     }
 
     private bool TryGetFormulaPositions(out int[] positions, out string error)
