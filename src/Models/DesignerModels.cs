@@ -167,7 +167,7 @@ public sealed class ProgramNode : ObservableObject
         "4" => "X (temp)",
         "5" => "Y (temp)",
         "6" => "Z (temp)",
-        _ => DisplayValue(value) ?? "",
+        _ => DisplayValue(value),
     };
     /// <summary>
     /// Codes "1" to "12" map in order to the letters listed in DisplayValue. Any other value is
